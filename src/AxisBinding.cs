@@ -4,9 +4,9 @@ using System.Windows.Interop;
 /// <summary>
 /// Joystick axis with its device GUID and inversion flag.
 /// </summary>
-struct AxisBinding
+struct FlightControlAxis
 {
-    public Guid JoystickGuid;  // joystick GUID
+    public Guid jg;  // joystick GUID
     public string axname; // name of the axis
     public bool axinv; // is axis invertet or not
 }

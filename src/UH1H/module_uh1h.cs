@@ -231,7 +231,7 @@ namespace UH1H
 			// duplicate entries.
 			for (int i = 0; i < DRADEREX.InputMappingSystem2.Joysticks.Count; i++)
 			{
-				LoadFltCtrls(DRADEREX.InputMappingSystem2.Joysticks[i].Js.Information.InstanceGuid, DRADEREX.InputMappingSystem2.Joysticks[i].Js.Information.InstanceName);
+				LoadFltCtrls(DRADEREX.InputMappingSystem2.Joysticks[i].Device.Information.InstanceGuid, DRADEREX.InputMappingSystem2.Joysticks[i].Device.Information.InstanceName);
 			}
 		}
 
@@ -597,7 +597,7 @@ namespace UH1H
 
 		private bool check_axis_duplicate(int JSID, string AN, int id)
 		{
-			System.Guid jg = DRADEREX.InputMappingSystem2.Joysticks[JSID].Js.Information.InstanceGuid;
+			System.Guid jg = DRADEREX.InputMappingSystem2.Joysticks[JSID].Device.Information.InstanceGuid;
 
 			// Checks only the first three slots of amsja and skips the caller's own slot;
 			// answering Yes clears the clashing slot and allows the assignment.
@@ -1180,10 +1180,10 @@ namespace UH1H
 			{
 				// The trailing 0 ignores the data argument passed in.
 				return forcetrim_mapping.AddEvent(
-					DRADEREX.InputMappingSystem2.Joysticks[JSID].Js.Information.InstanceGuid,
+					DRADEREX.InputMappingSystem2.Joysticks[JSID].Device.Information.InstanceGuid,
 					BID,
 					POVID,
-					DRADEREX.InputMappingSystem2.Joysticks[JSID].Js.Information.InstanceName,
+					DRADEREX.InputMappingSystem2.Joysticks[JSID].Device.Information.InstanceName,
 					DRADEREX.InputMappingSystem2.Joysticks[JSID].Buttons[BID].Name,
 					0
 					);
@@ -1612,7 +1612,7 @@ namespace UH1H
 		private void UpdateAxis(int JSID, string AN, int state)
 		{
 			int n = cbaxissel.SelectedIndex;
-			Guid g = DRADEREX.InputMappingSystem2.Joysticks[JSID].Js.Information.InstanceGuid;
+			Guid g = DRADEREX.InputMappingSystem2.Joysticks[JSID].Device.Information.InstanceGuid;
 			double fstate = 0;
 			bool foundin = false;
 
