@@ -145,14 +145,14 @@ namespace UH1H
 			read_settings();
 
 			// Crew position F is tied to the rear right door; when that door is shown the seat is
-			// hidden and forced off, matching cbx_general_doors_backright_CheckChanged.
+			// disabled and forced off, as in cbx_general_doors_backright_CheckChanged.
 			if (cbx_general_doors_backright.IsChecked == false)
 			{
-				cbx_crew_showhide_f.Visibility = Visibility.Visible;
+				cbx_crew_showhide_f.IsEnabled = true;
 			}
 			else
 			{
-				cbx_crew_showhide_f.Visibility = Visibility.Hidden;
+				cbx_crew_showhide_f.IsEnabled = false;
 				cbx_crew_showhide_f.IsChecked = false;
 			}
 			set_crew_images();
@@ -1323,8 +1323,8 @@ namespace UH1H
 
 		private void cbx_general_doors_backright_CheckChanged(object sender, RoutedEventArgs e)
 		{
-			// Visibility set here for img_crew_f differs from ActivateModule, which sets the
-			// checkbox's own Visibility instead of IsEnabled.
+			// ActivateModule sets the checkbox the same way; only this handler also sets the
+			// visibility of img_crew_f.
 			if (cbx_general_doors_backright.IsChecked == false)
 			{
 				cbx_crew_showhide_f.IsEnabled = true;
@@ -1639,10 +1639,6 @@ namespace UH1H
 									// it is not, so the flag's meaning differs per axis.
 									if (ailax[i].axinv == false)
 										fstate = -fstate;
-									// The temporary response value for the selected axis is
-									// overwritten with the negated slider value on every axis
-									// event while that axis moves.
-									ailrc_t = (float)(-srcurve.Value);
 									foundin = true;
 								}
 							}
@@ -1659,7 +1655,6 @@ namespace UH1H
 									fstate = (double)state / 32767.0f - 1.0f;
 									if (elevax[i].axinv == false)
 										fstate = -fstate;
-									elevrc_t = (float)(-srcurve.Value);
 									foundin = true;
 								}
 							}
@@ -1676,7 +1671,6 @@ namespace UH1H
 									fstate = (double)state / 32767.0f - 1.0f;
 									if (rudax[i].axinv == false)
 										fstate = -fstate;
-									rudrc_t = (float)(-srcurve.Value);
 									foundin = true;
 								}
 							}
