@@ -66,20 +66,17 @@ namespace UH1H.Tests
         readonly Guid stick = Guid.NewGuid();
 
         [Fact]
-        public void ThirdPlainKeyIsRefused()
+        public void ThirdKeyIsTakenOnlyAfterShiftOrCtrl()
         {
             Assert.True(trim.AddKey(Key.A));
             Assert.True(trim.AddKey(Key.B));
             Assert.False(trim.AddKey(Key.C));
-        }
 
-        [Fact]
-        public void ShiftMakesRoomForAThirdKey()
-        {
-            Assert.True(trim.AddKey(Key.LeftShift));
-            Assert.True(trim.AddKey(Key.A));
-            Assert.True(trim.AddKey(Key.B));
-            Assert.False(trim.AddKey(Key.C));
+            KeyButtonMappingInstance2 shifted = new KeyButtonMappingInstance2();
+            Assert.True(shifted.AddKey(Key.LeftShift));
+            Assert.True(shifted.AddKey(Key.A));
+            Assert.True(shifted.AddKey(Key.B));
+            Assert.False(shifted.AddKey(Key.C));
         }
 
         [Fact]
@@ -90,17 +87,14 @@ namespace UH1H.Tests
         }
 
         [Fact]
-        public void NoKeyAfterAButton()
+        public void KeysAndButtonsDoNotMix()
         {
             Assert.True(trim.AddEvent(stick, 0, -1, "Stick", "Button 1", 0));
             Assert.False(trim.AddKey(Key.A));
-        }
 
-        [Fact]
-        public void NoButtonAfterAKey()
-        {
-            Assert.True(trim.AddKey(Key.A));
-            Assert.False(trim.AddEvent(stick, 0, -1, "Stick", "Button 1", 0));
+            KeyButtonMappingInstance2 keys = new KeyButtonMappingInstance2();
+            Assert.True(keys.AddKey(Key.A));
+            Assert.False(keys.AddEvent(stick, 0, -1, "Stick", "Button 1", 0));
         }
 
         [Fact]
