@@ -444,23 +444,23 @@ namespace DRADEREX
                     for (int i = 0; i < bcnt; i++)
                     {
                         if (Joysticks[j].POVs.ContainsKey(i)) Joysticks[j].POVs[i].SetState(jsstate.PointOfViewControllers[i]);
+                    }
 
-                        foreach (KeyValuePair<string, Axis> k in Joysticks[j].Axes)
+                    foreach (KeyValuePair<string, Axis> k in Joysticks[j].Axes)
+                    {
+                        int v = 0;
+                        switch (k.Key)
                         {
-                            int v = 0;
-                            switch (k.Key)
-                            {
-                                case "RxAxis": if (Math.Abs(jsstate.RotationX - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.RotationX; break;
-                                case "RyAxis": if (Math.Abs(jsstate.RotationY - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.RotationY; break;
-                                case "RzAxis": if (Math.Abs(jsstate.RotationZ - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.RotationZ; break;
-                                case "XAxis": if (Math.Abs(jsstate.X - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.X; break;
-                                case "YAxis": if (Math.Abs(jsstate.Y - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.Y; break;
-                                case "ZAxis": if (Math.Abs(jsstate.Z - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.Z; break;
-                                case "slider": if (Math.Abs(jsstate.Sliders[0] - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.Sliders[0]; break;
-                            }
-                            k.Value.SetState(v);
-
+                            case "RxAxis": if (Math.Abs(jsstate.RotationX - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.RotationX; break;
+                            case "RyAxis": if (Math.Abs(jsstate.RotationY - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.RotationY; break;
+                            case "RzAxis": if (Math.Abs(jsstate.RotationZ - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.RotationZ; break;
+                            case "XAxis": if (Math.Abs(jsstate.X - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.X; break;
+                            case "YAxis": if (Math.Abs(jsstate.Y - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.Y; break;
+                            case "ZAxis": if (Math.Abs(jsstate.Z - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.Z; break;
+                            case "slider": if (Math.Abs(jsstate.Sliders[0] - k.Value.PreviousState) >= MinimumAxisDelta) v = jsstate.Sliders[0]; break;
                         }
+                        k.Value.SetState(v);
+
                     }
                 }
                 catch

@@ -698,14 +698,15 @@ namespace DRADEREX
                 string s = "";
                 foreach (KeyValuePair<Key, bool> kvp in Keys)
                 {
+                    if (s != "" && !s.EndsWith("+")) s += "+";
                     string s2 = "";
 
                     string p = "";
                     string a = "";
                     string sh = "";
-                    // Each modifier is written before its text, so "Ctrl" yields "Ctrl+" and a
-                    // normal key adds its name; a trailing "+" is left when the last key is a
-                    // modifier.
+                    // Keys are joined with "+": a modifier is written with its own "+" ("Ctrl+"),
+                    // and a key that follows a plain key gets one first, so A then B gives "A+B".
+                    // A trailing "+" is left when the last key is a modifier.
                     if (InputMappingSystem2.KeyToStringMap[kvp.Key] == "Ctrl")
                         p = InputMappingSystem2.KeyToStringMap[kvp.Key];
                     else if (InputMappingSystem2.KeyToStringMap[kvp.Key] == "Alt")

@@ -30,6 +30,16 @@ namespace UH1H.Tests
         }
 
         [Fact]
+        public void TwoPlainKeysComeBackJoinedByPlus()
+        {
+            trim.AddKey(Key.A);
+            trim.AddKey(Key.B);
+
+            Assert.Equal("key:A+B", trim.GenerateDataString());
+            Assert.Equal("A+B", Reload().GenerateHumanReadableString());
+        }
+
+        [Fact]
         public void ButtonComesBackWithACommaInTheControllerName()
         {
             trim.AddEvent(stick, 4, -1, "Stick, Pro", "Button 5", 0);

@@ -30,6 +30,11 @@ namespace UH1H.Tests
             DirectInput.Attached.Clear();
             DirectInput.Attached.Add(stick);
             DirectInput.Attached.Add(x56);
+            Start();
+        }
+
+        void Start()
+        {
             InputMappingSystem2.InitializeInputMappingSystem(
                 (j, b, v) => events.Add("button " + j + " " + b + " " + v),
                 (j, p, v) => events.Add("pov " + j + " " + p + " " + v),
@@ -73,6 +78,19 @@ namespace UH1H.Tests
             InputMappingSystem2.SetPollDelta(50, 10);
             stick.Update(s => s.X = 10);
             Assert.Equal("axis 0 XAxis 10", Next());
+        }
+
+        [Fact]
+        public void AxisRestingAwayFromZeroAtStartIsNotReported()
+        {
+            InputMappingSystem2.CleanupInputMappingSystem();
+            x56.Update(s => s.X = 32767);
+            Start();
+
+            x56.Update(s => s.Buttons[0] = true);
+            Assert.Equal("button 1 0 1", Next());
+            string e;
+            Assert.False(events.TryTake(out e, 2000), "reported: " + e);
         }
 
         [Fact]
