@@ -488,8 +488,8 @@ namespace DRADEREX
         }
 
         /// <summary>
-        /// The thread is stopped before the list is cleared and DirectInput disposed, so the poller
-        /// never reads a released device. Join can wait up to one sleep period.
+        /// The thread is stopped before the devices are released, the list cleared and DirectInput
+        /// disposed, so the poller never reads a released device. Join can wait up to one sleep period.
         /// </summary>
         static void CleanupDirectInput()
         {
@@ -502,6 +502,11 @@ namespace DRADEREX
                 endjsthread = false;
             }
 
+            foreach (JoystickObject jo in Joysticks)
+            {
+                jo.JoystickDevice.Unacquire();
+                jo.JoystickDevice.Dispose();
+            }
             Joysticks.Clear();
 
             if (directinput != null)

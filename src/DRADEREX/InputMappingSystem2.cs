@@ -586,8 +586,13 @@ namespace DRADEREX
             }
 
 
-            // The thread has already exited here, so clearing the list cannot race with the poll
-            // loop.
+            // The thread has already exited here, so releasing the devices and clearing the list
+            // cannot race with the poll loop.
+            foreach (JoystickObject jo in Joysticks)
+            {
+                jo.Device.Unacquire();
+                jo.Device.Dispose();
+            }
             Joysticks.Clear();
 
             if(directinput != null) directinput.Dispose();  

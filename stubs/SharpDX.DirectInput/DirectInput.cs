@@ -124,12 +124,13 @@ namespace SharpDX.DirectInput
         readonly DirectInput directInput;
         readonly AttachedController controller;
         bool acquired;
+        bool disposed;
 
         public DeviceInstance Information { get { return controller.Information; } }
         public DeviceProperties Properties { get; private set; }
 
-        /// <summary>A device is released with the DirectInput that opened it.</summary>
-        public bool IsDisposed { get { return directInput.IsDisposed; } }
+        /// <summary>A device is released by Dispose or with the DirectInput that opened it.</summary>
+        public bool IsDisposed { get { return disposed || directInput.IsDisposed; } }
 
         public Joystick(DirectInput directInput, Guid instanceGuid)
         {
@@ -141,6 +142,8 @@ namespace SharpDX.DirectInput
         public void Acquire() { acquired = true; }
 
         public void Unacquire() { acquired = false; }
+
+        public void Dispose() { disposed = true; }
 
         public IList<DeviceObjectInstance> GetObjects()
         {
