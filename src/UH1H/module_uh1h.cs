@@ -377,7 +377,15 @@ namespace UH1H
 						// Clearing the resolver stops Load from fetching external DTDs or entities
 						// named in the sim's XML.
 						xmlDoc.XmlResolver = null;
-						xmlDoc.Load(path);
+						try
+						{
+							xmlDoc.Load(path);
+						}
+						catch (Exception e)
+						{
+							MessageBox.Show(e.ToString() + "\nControls file error", "Error", MessageBoxButton.OK);
+							continue;
+						}
 						XmlNodeList xnList = xmlDoc.DocumentElement.SelectNodes("SimControls.Map");
 						foreach (XmlNode xn in xnList)
 						{
@@ -840,10 +848,13 @@ namespace UH1H
 						System.IO.File.WriteAllLines(path + @"Aircraft.cfg", lines);
 					}
 				}
-				catch { }
+				catch (Exception e)
+				{
+					MessageBox.Show(e.ToString() + "\nAircraft.cfg error", "Error", MessageBoxButton.OK);
+				}
 			}
 
-			// Always returns false; failures for one sim are swallowed so the other sim paths are
+			// Always returns false; a failure for one sim is reported and the other sim paths are
 			// still tried.
 			return false;
 		}
