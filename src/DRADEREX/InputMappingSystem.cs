@@ -322,7 +322,7 @@ namespace DRADEREX
                 // The device must be acquired before GetCurrentState can read it.
                 _joystick.JoystickDevice.Acquire();
 
-                JoystickState dummyJsState = _joystick.JoystickDevice.GetCurrentState();
+                JoystickState startState = _joystick.JoystickDevice.GetCurrentState();
 
                 int buttonIndex = 0;
                 foreach (var deviceObject in _joystick.JoystickDevice.GetObjects())
@@ -337,7 +337,7 @@ namespace DRADEREX
                         // from firing an event on the first poll. The poll loop looks a button up
                         // by its index in the state array, so this relies on the instance number
                         // used as the key equalling that index.
-                        _tempButton.PreviousState = dummyJsState.Buttons[buttonIndex++];
+                        _tempButton.PreviousState = startState.Buttons[buttonIndex++];
                         _joystick.Buttons[deviceObject.ObjectId.InstanceNumber] = _tempButton;
                     }
 
@@ -375,8 +375,8 @@ namespace DRADEREX
         {
             while (!endjsthread)
             {
-                int Ab = Joysticks.Count;
-                for (int i = 0; i < Ab; i++)
+                int joystickCount = Joysticks.Count;
+                for (int i = 0; i < joystickCount; i++)
                 {
                     // Any exception while reading or reporting one device is swallowed, and the
                     // loop moves on to the next device. This includes exceptions thrown by a
@@ -386,9 +386,9 @@ namespace DRADEREX
                         JoystickState jsState = Joysticks[i].JoystickDevice.GetCurrentState();
                     
                          /* BUTTONS CHECKING */
-                        int Bb = jsState.Buttons.Length;
+                        int buttonCount = jsState.Buttons.Length;
 
-                        for (int currButton = 0; currButton < Bb; currButton++)
+                        for (int currButton = 0; currButton < buttonCount; currButton++)
                         {
                             // Buttons with no entry in the dictionary are never reported.
                             if (!Joysticks[i].Buttons.ContainsKey(currButton)) continue;
