@@ -554,7 +554,7 @@ namespace DRADEREX
                             if (chk)
                             {
                                 k.Value.SetState(v);
-                                if (JoystickAxisHandler != null) JoystickAxisHandler(j, (string)k.Key, v);
+                                if (JoystickAxisHandler != null) JoystickAxisHandler(j, k.Key, v);
                             }
 
                         }
