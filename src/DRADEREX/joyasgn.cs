@@ -305,13 +305,10 @@ namespace DRADEREX
                 return;
             }
 
-            string s = Data.ToLower();
-
             // Mode is set to keys before parsing, so an INI string with no known keys still reads
             // as a key mapping with no keys.
             Mode = MappingMode.MappingMode_Keys;
-            string datastr = Data;
-            string[] datasplit = datastr.Split('+');
+            string[] datasplit = Data.Split('+');
             foreach (string k in datasplit)
             {
                 if (InputMappingSystem2.StringToKeyMap.ContainsKey(k)) AddKey(InputMappingSystem2.StringToKeyMap[k]);
@@ -875,8 +872,7 @@ namespace DRADEREX
                         // A leading "^" marks a reversed axis and is removed from the stored name.
                         if (splitdata[3].StartsWith("^", StringComparison.CurrentCultureIgnoreCase))
                         {
-                            string axname = splitdata[3].Substring(1);
-                            AxisName = axname;
+                            AxisName = splitdata[3].Substring(1);
                             Reverse = true;
                         }
                         else
