@@ -972,12 +972,9 @@ namespace UH1H
 
 		public static T GetValue<T>(string registryKeyPath, string value, T defaultValue = default(T))
 		{
-			T type = default(T);
 			// Registry.GetValue returns null when the key is missing and the default when only the
 			// value is missing; a null cast to int throws, which callers catch.
-			type = (T)Registry.GetValue(registryKeyPath, value, defaultValue);
-
-			return type;
+			return (T)Registry.GetValue(registryKeyPath, value, defaultValue);
 		}
 
 		public void FSVersion()
@@ -1248,8 +1245,7 @@ namespace UH1H
 
 		void btn_controls_keyboard_forcetrim_Click(object sender, RoutedEventArgs e)
 		{
-			Storyboard bdstoryboard2 = grd_assignkey.Resources["AssignKeyShow"] as Storyboard;
-			bdstoryboard2.Begin();
+			((Storyboard)grd_assignkey.Resources["AssignKeyShow"]).Begin();
 			btn_assign_save.IsEnabled = false;
 
 			if (forcetrim_mapping.HasKeys() || forcetrim_mapping.HasEvent())
@@ -1454,7 +1450,7 @@ namespace UH1H
 			{
 				// Curve preview samples x from -1.00 to 0.99 in steps of 0.01 (i = 0..199), so the
 				// right end point x = 1 is never drawn.
-				double x = (float)(i - 100) / 100.0;
+				double x = (i - 100) / 100.0;
 				double y = Math.Abs(x);
 				double outputzero = snullzone.Value;
 				// Slider value is negated before use, so moving the Response Curve slider left
@@ -1529,7 +1525,7 @@ namespace UH1H
 			{
 				// Same curve as in NullzoneSet; both must stay in step with the formula in
 				// UpdateAxis or the preview will disagree with the live marker.
-				double x = (float)(i - 100) / 100.0;
+				double x = (i - 100) / 100.0;
 				double y = Math.Abs(x);
 				double outputzero = snullzone.Value;
 				double rcn = -srcurve.Value;
@@ -1582,8 +1578,7 @@ namespace UH1H
 				srcurve.Visibility = Visibility.Visible;
 			}
 
-			Storyboard bdstoryboard2 = grd_assignkey_fs.Resources["AssignKeyShowFS"] as Storyboard;
-			bdstoryboard2.Begin();
+			((Storyboard)grd_assignkey_fs.Resources["AssignKeyShowFS"]).Begin();
 
 			try
 			{
