@@ -336,13 +336,13 @@ namespace UH1H
 
 		public void LoadFltCtrls(System.Guid jg, string devname)
 		{
-			StreamWriter zdbgf = null;
+			StreamWriter debugfile = null;
 
 			try
 			{
-				zdbgf = new StreamWriter(@"Configurations\UH1\Debug.txt", true);
-				if (zdbgf != null)
-					zdbgf.WriteLine("Loading Flight Controls");
+				debugfile = new StreamWriter(@"Configurations\UH1\Debug.txt", true);
+				if (debugfile != null)
+					debugfile.WriteLine("Loading Flight Controls");
 
 				// simsinstalled is only null before FSVersion has run; the message does not stop
 				// the loop that follows.
@@ -498,18 +498,18 @@ namespace UH1H
 					}
 				}
 
-				if (zdbgf != null)
+				if (debugfile != null)
 				{
-					zdbgf.Close();
-					zdbgf.Dispose();
+					debugfile.Close();
+					debugfile.Dispose();
 				}
 			}
 			catch 
 			{
-				if (zdbgf != null)
+				if (debugfile != null)
 				{
-					zdbgf.Close();
-					zdbgf.Dispose();
+					debugfile.Close();
+					debugfile.Dispose();
 				}
 			}
 		}
